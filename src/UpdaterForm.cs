@@ -17,8 +17,8 @@ namespace xfire_updater
         private ProgressBar progressBar;
         private BackgroundWorker bgWorker;
 
-        private readonly string remoteIniUrl = "http://updates.example/xf/xfire_games.ini";
-        private readonly string remoteIconsUrl = "http://updates.example/xf/icons.dll";
+        private readonly string remoteIniUrl = Properties.Settings.Default.RemoteIniUrl;
+        private readonly string remoteIconsUrl = Properties.Settings.Default.RemoteIconsUrl;
 
         private readonly string localIniPath;
         private readonly string xfireExePath;
@@ -215,7 +215,7 @@ namespace xfire_updater
                                 
                                 bool iconsDownloadSuccess = false;
                                 wc.DownloadProgressChanged += Wc_DownloadProgressChanged;
-                                wc.DownloadFileCompleted += (s, ev) =>
+                                AsyncCompletedEventHandler iconsCompleted = (s, ev) =>
                                 {
                                     if (ev.Error == null)
                                     {
@@ -254,6 +254,7 @@ namespace xfire_updater
                                         try { File.Delete(tempIconsPath); } catch { }
                                     }
                                 };
+                                wc.DownloadFileCompleted += iconsCompleted;
 
                                 wc.DownloadFileAsync(new Uri(remoteIconsUrl), tempIconsPath);
                                 
@@ -264,6 +265,7 @@ namespace xfire_updater
                                 }
                                 
                                 wc.DownloadProgressChanged -= Wc_DownloadProgressChanged;
+                                wc.DownloadFileCompleted -= iconsCompleted;
                                 progressBar.Value = 0;
                                 progressBar.Invalidate();
                             }

@@ -12,5 +12,23 @@ namespace xfire_updater.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://updates.example/xf/xfire_games.ini")]
+        public string RemoteIniUrl {
+            get {
+                return ((string)(this["RemoteIniUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://updates.example/xf/icons.dll")]
+        public string RemoteIconsUrl {
+            get {
+                return ((string)(this["RemoteIconsUrl"]));
+            }
+        }
     }
 }
