@@ -1,19 +1,17 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
-using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
 namespace xfire_updater.Tests
 {
-    // Each test runs the real UpdaterForm as Program does, with the machine registry in a temp store,
+    // Each test runs the built program, with the machine registry in a temp store,
     // the update server stand-in (python3 -m http.server on 127.0.0.1) serving files the test wrote,
     // and the client stand-in (stubs/xfire_client.c, built into the output folder) in the install folder.
     public class UpdaterFormTests : IDisposable
@@ -27,20 +25,9 @@ namespace xfire_updater.Tests
         private readonly Process server;
         private readonly List<int> clientIds = new List<int>();
 
-        // Mono's forms post BackgroundWorker events to the thread of the first form, so every run uses one UI thread.
-        private static readonly BlockingCollection<Action> uiThreadWork = new BlockingCollection<Action>();
-
         static UpdaterFormTests()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "xfire_updater_tests_registry"));
-            var uiThread = new Thread(() =>
-            {
-                foreach (Action work in uiThreadWork.GetConsumingEnumerable())
-                    work();
-            });
-            uiThread.IsBackground = true;
-            uiThread.SetApartmentState(ApartmentState.STA);
-            uiThread.Start();
         }
 
         public UpdaterFormTests()
@@ -54,6 +41,7 @@ namespace xfire_updater.Tests
             {
                 key.SetValue("", installDir);
                 key.SetValue("CommonDataPath", dataDir);
+                key.Flush();
             }
 
             var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -98,20 +86,17 @@ namespace xfire_updater.Tests
                 File.WriteAllText(Path.Combine(root, "served", "xf", "icons.dll"), icons);
         }
 
-        // Runs the updater until it closes itself; returns its log, and notes the clients it launched.
+        // Runs the built program with mono until it closes itself, its config pointed at the server stand-in;
+        // returns its log, and notes the clients it launched.
         private string Run(out int[] launched)
         {
             int[] before = Process.GetProcessesByName("xfire").Select(p => p.Id).ToArray();
-            var settings = (ApplicationSettingsBase)typeof(UpdaterForm).Assembly.GetType("xfire_updater.Properties.Settings").GetProperty("Default").GetValue(null);
-            settings["RemoteIniUrl"] = $"http://127.0.0.1:{port}/xf/xfire_games.ini";
-            settings["RemoteIconsUrl"] = $"http://127.0.0.1:{port}/xf/icons.dll";
-            var closed = new ManualResetEventSlim();
-            uiThreadWork.Add(() =>
-            {
-                Application.Run(new UpdaterForm());
-                closed.Set();
-            });
-            Assert.True(closed.Wait(TimeSpan.FromMinutes(1)), "the updater did not close");
+            string builtExe = typeof(UpdaterForm).Assembly.Location;
+            string exe = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "app")).FullName, "xfire_updater.exe");
+            File.Copy(builtExe, exe);
+            File.WriteAllText(exe + ".config", Regex.Replace(File.ReadAllText(builtExe + ".config"), "http://[^<]*/xf/", $"http://127.0.0.1:{port}/xf/"));
+            using (Process updater = Process.Start(new ProcessStartInfo("mono", exe) { UseShellExecute = false }))
+                Assert.True(updater.WaitForExit(60000), "the updater did not close");
             launched = Process.GetProcessesByName("xfire").Select(p => p.Id).Except(before).ToArray();
             clientIds.AddRange(launched);
             return File.ReadAllText(Directory.GetFiles(Path.Combine(root, "config", "zenvetia_updater")).Single());
