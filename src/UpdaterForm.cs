@@ -177,7 +177,11 @@ namespace xfire_updater
                 }
                 else
                 {
-                    string remoteIniContent = new WebClient().DownloadString(remoteIniUrl);
+                    string remoteIniContent;
+                    using (var iniClient = new WebClient())
+                    {
+                        remoteIniContent = iniClient.DownloadString(remoteIniUrl);
+                    }
                     remoteValues = ParseModifiedValues(remoteIniContent);
 
                     ModifiedValues localValues = ParseModifiedValuesFromFile(localIniPath);
@@ -195,6 +199,7 @@ namespace xfire_updater
                     bgWorker.ReportProgress(-1, "New update available. Downloading...");
 
                     anyDownloadSuccessful = false;
+                    bool iconsDownloadSuccess = false;
 
                     string tempPath = Path.GetTempPath();
                     string tempIconsPath = Path.Combine(tempPath, "icons.dll.tmp");
@@ -213,7 +218,7 @@ namespace xfire_updater
 
                                 Log($"Downloading icons.dll ({FormatSize(fileSize)})...");
                                 
-                                bool iconsDownloadSuccess = false;
+                                var iconsDone = new System.Threading.ManualResetEventSlim();
                                 wc.DownloadProgressChanged += Wc_DownloadProgressChanged;
                                 AsyncCompletedEventHandler iconsCompleted = (s, ev) =>
                                 {
@@ -253,21 +258,18 @@ namespace xfire_updater
                                         Log($"Failed to download icons.dll: {ev.Error.Message}");
                                         try { File.Delete(tempIconsPath); } catch { }
                                     }
+                                    iconsDone.Set();
                                 };
                                 wc.DownloadFileCompleted += iconsCompleted;
 
                                 wc.DownloadFileAsync(new Uri(remoteIconsUrl), tempIconsPath);
                                 
-                                // Wait for icons.dll download to complete
-                                while (wc.IsBusy)
-                                {
-                                    System.Threading.Thread.Sleep(100);
-                                }
+                                // Wait for icons.dll download and its completed handler to finish
+                                iconsDone.Wait();
                                 
                                 wc.DownloadProgressChanged -= Wc_DownloadProgressChanged;
                                 wc.DownloadFileCompleted -= iconsCompleted;
-                                progressBar.Value = 0;
-                                progressBar.Invalidate();
+                                bgWorker.ReportProgress(0);
                             }
                             else
                             {
@@ -286,6 +288,7 @@ namespace xfire_updater
 
                                 Log($"Downloading xfire_games.ini ({FormatSize(fileSize)})...");
                                 
+                                var iniDone = new System.Threading.ManualResetEventSlim();
                                 wc.DownloadProgressChanged += Wc_DownloadProgressChanged;
                                 wc.DownloadFileCompleted += (s, ev) =>
                                 {
@@ -304,6 +307,12 @@ namespace xfire_updater
                                                 }
                                                 File.Move(tempIniPath, localIniPath);
                                                 anyDownloadSuccessful = true;
+
+                                                // The new list carries the server's IconsModified: keep icons.dll outdated until it is downloaded
+                                                if (needUpdateIcons && !iconsDownloadSuccess)
+                                                {
+                                                    UpdateLocalIconsModified(localIniPath, 0);
+                                                }
                                             }
                                             catch (Exception ex)
                                             {
@@ -317,19 +326,16 @@ namespace xfire_updater
                                         Log($"Failed to download xfire_games.ini: {ev.Error.Message}");
                                         try { File.Delete(tempIniPath); } catch { }
                                     }
+                                    iniDone.Set();
                                 };
 
                                 wc.DownloadFileAsync(new Uri(remoteIniUrl), tempIniPath);
                                 
-                                // Wait for xfire_games.ini download to complete
-                                while (wc.IsBusy)
-                                {
-                                    System.Threading.Thread.Sleep(100);
-                                }
+                                // Wait for xfire_games.ini download and its completed handler to finish
+                                iniDone.Wait();
                                 
                                 wc.DownloadProgressChanged -= Wc_DownloadProgressChanged;
-                                progressBar.Value = 0;
-                                progressBar.Invalidate();
+                                bgWorker.ReportProgress(0);
                             }
                             else
                             {
