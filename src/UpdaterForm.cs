@@ -50,8 +50,8 @@ namespace xfire_updater
         {
             try
             {
-                string zenvetiaDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                string logDirPath = Path.Combine(zenvetiaDir, "zenvetia_updater");
+                string appDataDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                string logDirPath = Path.Combine(appDataDir, "zenvetia_updater");
                 if (!Directory.Exists(logDirPath))
                     Directory.CreateDirectory(logDirPath);
                 string timestamp = DateTime.Now.ToString("yyyy_MM_dd_HH_mm");
