@@ -436,14 +436,14 @@ namespace xfire_updater
                     Log("No updates found.");
                     LaunchXfire();
                     Close();
-            }
-            else if (res == "skip_update")
-            {
-                LaunchXfire();
-                Close();
-            }
-            else
-            {
+                }
+                else if (res == "skip_update")
+                {
+                    LaunchXfire();
+                    Close();
+                }
+                else
+                {
                     lblStatus.Text = res;
                     LaunchXfire();
                     Close();
