@@ -186,9 +186,9 @@ namespace xfire_updater
 
                     ModifiedValues localValues = ParseModifiedValuesFromFile(localIniPath);
 
-                    System.Diagnostics.Debug.WriteLine($"Local INI: {localIniPath}");
-                    System.Diagnostics.Debug.WriteLine($"Local values: Last={localValues.Last}, IconsModified={localValues.IconsModified}");
-                    System.Diagnostics.Debug.WriteLine($"Remote values: Last={remoteValues.Last}, IconsModified={remoteValues.IconsModified}");
+                    Debug.WriteLine($"Local INI: {localIniPath}");
+                    Debug.WriteLine($"Local values: Last={localValues.Last}, IconsModified={localValues.IconsModified}");
+                    Debug.WriteLine($"Remote values: Last={remoteValues.Last}, IconsModified={remoteValues.IconsModified}");
 
                     needUpdateIcons = remoteValues.IconsModified > localValues.IconsModified;
                     needUpdateIni = remoteValues.Last > localValues.Last;
@@ -460,7 +460,7 @@ namespace xfire_updater
             }
             else if (e.Result is WebException webEx)
             {
-                string warningMsg = $"Warning: Network error occurred.";
+                string warningMsg = "Warning: Network error occurred.";
                 lblStatus.Text = warningMsg;
                 Log(warningMsg);
                 Log("Network error occurred while downloading updates: " + webEx.Message);
