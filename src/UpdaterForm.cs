@@ -700,7 +700,7 @@ namespace xfire_updater
                 request.AddRange(0, maxBytes - 1);
                 request.Timeout = 10000;
 
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var response = request.GetResponse())
                 using (var stream = response.GetResponseStream())
                 using (var reader = new StreamReader(stream))
                 {
@@ -723,7 +723,7 @@ namespace xfire_updater
                 var request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "HEAD";
                 request.Timeout = 5000;
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var response = request.GetResponse())
                 {
                     return response.ContentLength;
                 }
